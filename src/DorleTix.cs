@@ -83,6 +83,15 @@ namespace DorleTix
     // RelicRegistration
     // ================================================================================
 
+    /// <summary>
+    /// Elevated pieces, the thrones and busts, count toward comfort; Standard pieces do not.
+    /// </summary>
+    public enum RelicLayout
+    {
+        Standard,
+        Elevated
+    }
+
     public class RelicRegistration
     {
         /// <summary>
@@ -104,6 +113,11 @@ namespace DorleTix
             Requirements = reqs;
             Description = desc;
             Comfort = comfort;
+        }
+
+        public RelicRegistration(string prefab, string display, RequirementConfig[] reqs, string desc, RelicLayout layout)
+            : this(prefab, display, reqs, desc, layout == RelicLayout.Elevated ? 1 : 0)
+        {
         }
     }
 }
