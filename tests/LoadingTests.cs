@@ -11,14 +11,7 @@ public class LoadingTests
     [Fact]
     public void BothPluginsRegisterEveryRelicOnceInTheConfiguredHammerTab()
     {
-        CustomPieceCheck(World.Piece("RWS_Dragon_Statue"));
-        var tabs = Assert.Single(PieceManager.Instance.Tables, table => table.Key == "Hammer").Value;
-        var pieces = Assert.Single(tabs, tab => tab.Key == "Relics").Value;
-        Assert.Equal(RelicRegistrar.AllRegistrations.Select(r => r.PrefabName), pieces.Select(p => p.PiecePrefab.name));
-    }
-
-    private static void CustomPieceCheck(Jotunn.Entities.CustomPiece dragon)
-    {
+        Jotunn.Entities.CustomPiece dragon = World.Piece("RWS_Dragon_Statue");
         GameObject prefab = dragon.PiecePrefab;
         Piece piece = prefab.GetComponent<Piece>();
         Assert.Equal(("piece_workbench", "Dragon Statue (Animated+Saddle)", "A Syrino statue relic.", "RWS_Dragon_Statue"),
@@ -27,6 +20,9 @@ public class LoadingTests
         Assert.True(view.m_persistent && view.m_syncInitialScale && !view.IsValid());
         Assert.NotNull(prefab.GetComponent<ZSyncTransform>());
         Assert.NotNull(prefab.GetComponent<WearNTear>());
+        var tabs = Assert.Single(PieceManager.Instance.Tables, table => table.Key == "Hammer").Value;
+        var pieces = Assert.Single(tabs, tab => tab.Key == "Relics").Value;
+        Assert.Equal(RelicRegistrar.AllRegistrations.Select(r => r.PrefabName), pieces.Select(p => p.PiecePrefab.name));
     }
 
     [Fact]
