@@ -74,7 +74,7 @@ namespace DorleTix
             {
                 // The RPC has to be registered on every peer, because Interact broadcasts to
                 // ZNetView.Everybody and a peer without the handler would skip the animation.
-                netView.Register<long>(RpcName, RPC_PlayAnimation);
+                netView.Register(RpcName, RPC_PlayAnimation);
             }
         }
 

@@ -63,8 +63,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> handler) => rpcs[name] = handler;
 
-    public void Register<T>(string name, Action<T> handler) => rpcs[name] = sender => handler((T)(object)sender);
-
     /// <summary>Runs the handler registered under that name on every peer: here, the local one.</summary>
     public void InvokeRPC(long target, string method, params object[] parameters)
     {
