@@ -59,7 +59,7 @@ namespace DorleTix
             EnsureInteractionProxy();
             if (netView != null)
             {
-                netView.Register(RpcName, new Action<long>(RPC_PlayAnimation));
+                netView.Register(RpcName, RPC_PlayAnimation);
             }
         }
 
@@ -295,15 +295,15 @@ namespace DorleTix
         /// </summary>
         private Animator ResolveAnimator()
         {
-            Animator animator = GetComponent<Animator>();
-            if (animator == null)
+            Animator statueAnimator = GetComponent<Animator>();
+            if (statueAnimator == null)
             {
-                animator = gameObject.AddComponent<Animator>();
+                statueAnimator = gameObject.AddComponent<Animator>();
             }
 
-            animator.enabled = true;
-            animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
-            return animator;
+            statueAnimator.enabled = true;
+            statueAnimator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
+            return statueAnimator;
         }
 
         /// <summary>
@@ -350,9 +350,9 @@ namespace DorleTix
                         continue;
                     }
 
-                    Component[] parentComponents = candidate.GetComponents<Component>();
+                    Component[] components = candidate.GetComponents<Component>();
                     bool hasCollider = false;
-                    foreach (Component component in parentComponents)
+                    foreach (Component component in components)
                     {
                         if (component == null)
                         {
@@ -424,8 +424,7 @@ namespace DorleTix
     {
         private WerewolfStatueInteract GetOwner()
         {
-            WerewolfStatueInteract owner = GetComponentInParent<WerewolfStatueInteract>();
-            return owner;
+            return GetComponentInParent<WerewolfStatueInteract>();
         }
 
         public string GetHoverName()
