@@ -15,7 +15,7 @@ using UnityEngine;
 namespace DorleTix
 {
     [BepInPlugin(DorleTixPlugin.PluginGuid, DorleTixPlugin.PluginName, DorleTixPlugin.PluginVersion)]
-    [BepInDependency("com.jotunn.jotunn")]
+    [BepInDependency(Jotunn.Main.ModGuid)]
     [NetworkCompatibility(
         CompatibilityLevel.EveryoneMustHaveMod,
         VersionStrictness.Minor      // Only the Minor value of the version number is matched
