@@ -79,10 +79,6 @@ namespace DorleTix
         }
     }
 
-    // ================================================================================
-    // RelicRegistration
-    // ================================================================================
-
     /// <summary>
     /// Elevated pieces, the thrones and busts, count toward comfort; Standard pieces do not.
     /// </summary>
