@@ -187,15 +187,9 @@ namespace DorleTix
             if (bundle == null)
                 return;
 
-            // Tallies are counted but not logged or returned.
-            int registered = 0;
-            int missing = 0;
             foreach (RelicRegistration reg in AllRegistrations)
             {
-                if (RegisterRelic(bundle, reg))
-                    registered++;
-                else
-                    missing++;
+                RegisterRelic(bundle, reg);
             }
             wasAlreadyRegistered = true;
         }
